@@ -91,7 +91,7 @@ internal class Downloader
         }
       // The file only gets its final name after every check passes; on any failure the .part file
       // is deleted instead.
-      File.Move(partial, final);
+      File.Move(partial, final, true);
       Mark(target, "OK\n" + written);
     }
     catch (Exception ex)
@@ -110,7 +110,7 @@ internal class Downloader
     // The marker is written under a temporary name and then renamed, so a reader polling for .done
     // never sees a half-written result.
     File.WriteAllText(marker + ".tmp", result, new UTF8Encoding(false));
-    File.Move(marker + ".tmp", marker);
+    File.Move(marker + ".tmp", marker, true);
   }
 
   static int Main(string[] args)

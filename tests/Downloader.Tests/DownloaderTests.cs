@@ -114,6 +114,10 @@ public class DownloaderTests : IDisposable
       Assert.False(File.Exists(Path.Combine(dir, f.Key + ".part")));
     }
     Assert.True(File.Exists(Path.Combine(dir, "downloads.finished")));
+    // A rerun in the same folder replaces the earlier file and its marker.
+    Assert.Equal(0, RunPlan(Line("notes.txt", Msi)));
+    Assert.Equal(Msi, File.ReadAllBytes(Path.Combine(dir, "notes.txt")));
+    Assert.Equal("OK\n" + Msi.Length, Read("notes.txt.done"));
   }
 
   [Fact]
