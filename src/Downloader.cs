@@ -29,14 +29,14 @@ internal class Downloader
       Uri u = new Uri(p[1]);
       if (u.Scheme != Uri.UriSchemeHttps && !(u.Scheme == Uri.UriSchemeHttp && u.IsLoopback))
         throw new Exception("scheme");
-      HttpWebRequest q = (HttpWebRequest)WebRequest.Create(u);
-      q.Timeout = 45000;
-      q.ReadWriteTimeout = 45000;
-      q.AllowAutoRedirect = true;
-      q.UserAgent = "VelvaTor Support Installer/4";
+      HttpWebRequest request = (HttpWebRequest)WebRequest.Create(u);
+      request.Timeout = 45000;
+      request.ReadWriteTimeout = 45000;
+      request.AllowAutoRedirect = true;
+      request.UserAgent = "VelvaTor Support Installer/4";
       long written = 0;
       long expected;
-      using (HttpWebResponse r = (HttpWebResponse)q.GetResponse())
+      using (HttpWebResponse r = (HttpWebResponse)request.GetResponse())
       {
         // Redirects are followed automatically, so the final address is checked again; a redirect
         // to plain http is only accepted for a loopback host.
